@@ -12,6 +12,7 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Forms;
 using ScreenCast.Model;
+using ScreenCast.Service;
 using ScreenCast.Widget;
 using NLog;
 
