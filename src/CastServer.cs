@@ -102,6 +102,7 @@ namespace ScreenCast
             if (!isConnection)
             {
                 Console.WriteLine("AutoClose 2 : " + CurrentTime());
+                this.MainWindow.Dispatcher.BeginInvoke(new Action(ClosePlayerWindow));
                 this.MainWindow.Dispatcher.BeginInvoke(new Action(PlayerWindowClose));
             }
         }
@@ -686,7 +687,7 @@ namespace ScreenCast
         {
             try
             {
-                String[] array = ExecuteWithOutput("netstat -ano|findstr 54321").Split(' ');
+                String[] array = ExecuteWithOutput("netstat -ano|findstr " + MessagePort).Split(' ');
                 String pid = array[array.Length - 1].Trim();
                 pid = new string(pid.Where(char.IsDigit).ToArray());
                 
