@@ -59,11 +59,12 @@ namespace ScreenCast
             if (state == 1)
             {
                 isConnection = true;
-                if (pendingTimer != null)
+                // Taken in one step: AutoClose may release the timer on the timer's thread.
+                System.Timers.Timer timer = Interlocked.Exchange(ref pendingTimer, null);
+                if (timer != null)
                 {
-                    pendingTimer.Stop();
-                    pendingTimer.Close();
-                    pendingTimer = null;
+                    timer.Stop();
+                    timer.Close();
                 }
                 Action start = HideLoading;
                 server.MainWindow.Dispatcher.BeginInvoke(start);
@@ -93,11 +94,11 @@ namespace ScreenCast
         }
         private void AutoClose(object sender, EventArgs e)
         {
-            if (pendingTimer != null)
+            System.Timers.Timer timer = Interlocked.Exchange(ref pendingTimer, null);
+            if (timer != null)
             {
-                pendingTimer.Stop();
-                pendingTimer.Close();
-                pendingTimer = null;
+                timer.Stop();
+                timer.Close();
             }
             if (!isConnection)
             {
@@ -371,6 +372,8 @@ namespace ScreenCast
                         break;
                     }
                 }
+                // Stop may have closed and cleared the client already.
+                _tcpClient?.Close();
                 Console.WriteLine("Thread Message exit 1");
             }
             Console.WriteLine("Thread Message exit");
@@ -712,13 +715,15 @@ namespace ScreenCast
             info.UseShellExecute = false;
             info.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
             info.RedirectStandardOutput = true;
-            System.Diagnostics.Process p = new System.Diagnostics.Process();
-            p.StartInfo = info;
-            p.Start();
+            using (System.Diagnostics.Process p = new System.Diagnostics.Process())
+            {
+                p.StartInfo = info;
+                p.Start();
 
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output;
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
         }
 
         public void ShowMessage(String msg)

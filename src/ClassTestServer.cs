@@ -186,6 +186,7 @@ namespace ScreenCast
                         break;
                     }
                 }
+                _tcpClient.Close();
             }
         }
 
@@ -252,6 +253,10 @@ namespace ScreenCast
                             msg = "";
                             break;
                         }
+                    }
+                    if (state)
+                    {
+                        _deviceName = null;
                     }
                 }
                 else

@@ -166,11 +166,16 @@ namespace ScreenCast
                 sc = new ServiceController(service);
                 if (sc.Status == ServiceControllerStatus.Running)
                 {
+                    sc.Dispose();
                     return true;
                 }
             }
             catch
             {
+                if (sc != null)
+                {
+                    sc.Dispose();
+                }
                 return false;
             }
 
@@ -187,6 +192,10 @@ namespace ScreenCast
             }
             catch
             {
+            }
+            finally
+            {
+                sc.Dispose();
             }
 
             return false;

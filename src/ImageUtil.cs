@@ -37,10 +37,12 @@ namespace ScreenCast
                 enc.Frames.Add(BitmapFrame.Create(bitmapImage));
                 enc.Save(outStream);
 
-                Bitmap bitmap = new Bitmap(outStream);
                 // Copying detaches the result from outStream: a GDI+ Bitmap needs its source
                 // stream for its whole life, and this one is disposed on return.
-                return new Bitmap(bitmap);
+                using (Bitmap bitmap = new Bitmap(outStream))
+                {
+                    return new Bitmap(bitmap);
+                }
             }
         }
 

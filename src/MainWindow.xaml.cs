@@ -24,7 +24,7 @@ namespace ScreenCast
         {
             // The random query makes each request URL differ, so caches along the way do not
             // return an earlier version.xml.
-            string url = "http://oss1.castshare.example/web/update/castshare/version.xml?" + new Random().Next();
+            string url = "https://oss1.castshare.example/web/update/castshare/version.xml?" + new Random().Next();
             AutoUpdaterDotNET.AutoUpdater.ShowSkipButton = false;
             AutoUpdaterDotNET.AutoUpdater.UpdateFormSize = new System.Drawing.Size(420, 360);
             AutoUpdater.Start(url);

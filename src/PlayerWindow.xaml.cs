@@ -63,6 +63,15 @@ namespace ScreenCast
 
             string dir = AppDomain.CurrentDomain.BaseDirectory;
 
+            // The buttons placed for the previous size are removed, with their bitmaps.
+            while (_titlePanel.Controls.Count > 0)
+            {
+                System.Windows.Forms.Control old = _titlePanel.Controls[0];
+                _titlePanel.Controls.Remove(old);
+                old.BackgroundImage.Dispose();
+                old.Dispose();
+            }
+
             System.Windows.Forms.Button btnClose = new System.Windows.Forms.Button();
             btnClose.BackgroundImage = new System.Drawing.Bitmap(dir + "Images\\MainWindow\\close.png");
             btnClose.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;

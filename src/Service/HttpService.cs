@@ -24,13 +24,12 @@ namespace ScreenCast.Service
                 var requestStream = request.GetRequestStream();
                 requestStream.Write(_postData, 0, _postData.Length);
                 requestStream.Close();
-                var response = request.GetResponse();
-                var responseStream = response.GetResponseStream();
-                var responseReader = new StreamReader(responseStream);
-                responseReader.ReadToEnd();
-                responseReader.Close();
-                responseStream.Close();
-                response.Close();
+                using (var response = request.GetResponse())
+                using (var responseStream = response.GetResponseStream())
+                using (var responseReader = new StreamReader(responseStream))
+                {
+                    responseReader.ReadToEnd();
+                }
                 _postData = null;
             }
             catch
