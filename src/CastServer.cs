@@ -66,8 +66,7 @@ namespace ScreenCast
                     timer.Stop();
                     timer.Close();
                 }
-                Action start = HideLoading;
-                server.MainWindow.Dispatcher.BeginInvoke(start);
+                server.MainWindow.Dispatcher.BeginInvoke(new Action(HideLoading));
 
             }
             else
@@ -78,8 +77,7 @@ namespace ScreenCast
                 }
 
                 isConnection = false;
-                Action start = ShowLoading;
-                server.MainWindow.Dispatcher.BeginInvoke(start);
+                server.MainWindow.Dispatcher.BeginInvoke(new Action(ShowLoading));
                 Console.WriteLine("AutoClose 1 : " + CurrentTime());
                 pendingTimer = new System.Timers.Timer(65 * 1000);
                 pendingTimer.Elapsed += AutoClose;
@@ -137,7 +135,7 @@ namespace ScreenCast
 
         public string AirplayName { get; set; }
 
-        private string GenerateAiplayName()
+        private string GenerateAirplayName()
         {
             String[] ips = DeviceUtil.GetIPAddresses()[0].Split('.');
             return "CalroRen"+ips[2]+ips[3];
@@ -241,39 +239,39 @@ namespace ScreenCast
                         {
                             break;
                         }
-                        int protocal = BitConverter.ToInt32(data, 0);
-                        int data2Length = System.BitConverter.ToInt32(data, 4);
+                        int protocol = BitConverter.ToInt32(data, 0);
+                        int dataLength = BitConverter.ToInt32(data, 4);
 
-                        if (protocal != 1)
+                        if (protocol != 1)
                         {
                             _tcpClient.Close();
                             this.MainWindow.Dispatcher.BeginInvoke(new Action(updateClient));
                             break;
                         }
-                        if (data2Length < 0)
+                        if (dataLength < 0)
                         {
                             break;
                         }
-                        data = ReadPayload(data2Length);
+                        data = ReadPayload(dataLength);
                         length = data.Length;
 
                         Console.WriteLine("length 2: " + length);
-                        if (length < data2Length)
+                        if (length < dataLength)
                         {
                             break;
                         }
                         string jsonText = Encoding.UTF8.GetString(data);
                         Console.WriteLine("json: " + jsonText);
-                        Dictionary<string, Object> json1 = JsonConvert.DeserializeObject<Dictionary<string, Object>>(jsonText);
-                        String action = (string)json1["action"];
-                        Newtonsoft.Json.Linq.JObject json2 = (Newtonsoft.Json.Linq.JObject)json1["data"];
+                        Dictionary<string, Object> message = JsonConvert.DeserializeObject<Dictionary<string, Object>>(jsonText);
+                        String action = (string)message["action"];
+                        Newtonsoft.Json.Linq.JObject messageData = (Newtonsoft.Json.Linq.JObject)message["data"];
                  
-                        LogManager.GetLogger("logger").Info("Receive Action : " + action + ", Client OS : " + (string)json2["ostype"]);
+                        LogManager.GetLogger("logger").Info("Receive Action : " + action + ", Client OS : " + (string)messageData["ostype"]);
                         if (action == ACTION_SETUP)
                         {
 
 
-                            _clientInfo = new ClientDeviceInfo(json2);
+                            _clientInfo = new ClientDeviceInfo(messageData);
                             HttpService http = new HttpService();
                             http.SendLog(_clientInfo);
                             if (_clientInfo.OS == ClientDeviceInfo.OSType.iOS_new)
@@ -295,38 +293,35 @@ namespace ScreenCast
     
                             }
          
-                            Action action1 = CreatePlayerWindow;
-                            this.MainWindow.Dispatcher.BeginInvoke(action1);
+                            this.MainWindow.Dispatcher.BeginInvoke(new Action(CreatePlayerWindow));
                 
                         }
                         else if (action == ACTION_QUIT)
                         {
-                            String osType  = (string)json2["ostype"];
+                            String osType  = (string)messageData["ostype"];
                             osType = osType.ToLower();
                             if (osType == "android" || osType == "ios_new")
                             {
                                 Console.WriteLine("android ACTION_QUIT");
                                 stop_android_player();
                                 _tcpClient.Close();
-                                Action action1 = ClosePlayerWindow;
-                                this.MainWindow.Dispatcher.BeginInvoke(action1);
+                                this.MainWindow.Dispatcher.BeginInvoke(new Action(ClosePlayerWindow));
                             }
                             else if (osType == "ios")
                             {
                                 stop_ios_player();
                                 _tcpClient.Close();
-                                Action action2 = HideGuide;
-                                this.MainWindow.Dispatcher.BeginInvoke(action2);
+                                this.MainWindow.Dispatcher.BeginInvoke(new Action(HideGuide));
                             }
 
                             break;
                         }
                         else if (action == ACTION_CROP)
                         {
-                            float x = (float)json2["x"];
-                            float y = (float)json2["y"];
-                            float width = (float)json2["w"];
-                            float height = (float)json2["h"];
+                            float x = (float)messageData["x"];
+                            float y = (float)messageData["y"];
+                            float width = (float)messageData["w"];
+                            float height = (float)messageData["h"];
                             crop_player(x, y, width, height);
 
                         }
@@ -454,9 +449,6 @@ namespace ScreenCast
                 {
                     VideoPort = 9655;
                     AudioPort = 9654;
-                    ports = new int[4];
-                    ports[0] = 9655;
-                    ports[1] = 9654;
                 }
 
                 start_android_player(windowHandle, _clientInfo.KeepAspect,  VideoPort, AudioPort, NetworkStateChangeCallback);
@@ -485,9 +477,9 @@ namespace ScreenCast
             }
             else
             {
-                AirplayName = GenerateAiplayName();
+                AirplayName = GenerateAirplayName();
                 start_ios_player(AirplayName, windowHandle, _clientInfo.KeepAspect, _clientInfo.Quality, _clientInfo.EnableAudio, StartCallback, StopCallback);
-                AirplayName = GenerateAiplayName();
+                AirplayName = GenerateAirplayName();
                 Dictionary<String, Object> json = new Dictionary<string, object>
                 {
                     { "action", ACTION_SETUP }, 
@@ -598,8 +590,7 @@ namespace ScreenCast
             byte[] buffer = Encoding.UTF8.GetBytes(response);
             server.SendData(buffer);
 
-            Action action = server.ShowPlayerWindow;
-            server.MainWindow.Dispatcher.BeginInvoke(action);
+            server.MainWindow.Dispatcher.BeginInvoke(new Action(server.ShowPlayerWindow));
         }
 
         private static void AirPlayStopCallback()
@@ -635,8 +626,7 @@ namespace ScreenCast
                 }
             }
 
-            Action action = server.ClosePlayerWindow;
-            server.MainWindow.Dispatcher.BeginInvoke(action);
+            server.MainWindow.Dispatcher.BeginInvoke(new Action(server.ClosePlayerWindow));
         }  
 
 
