@@ -172,8 +172,8 @@ namespace ScreenCast
                             break;
                         }
                         int msgType = BitConverter.ToInt32(header, 0);
-                        int lenght = BitConverter.ToInt32(header, 4);
-                        byte[] data = ReadPayload(lenght);
+                        int length = BitConverter.ToInt32(header, 4);
+                        byte[] data = ReadPayload(length);
                         if (data == null)
                         {
                             break;

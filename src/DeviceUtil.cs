@@ -27,7 +27,7 @@ namespace ScreenCast
 
         /// <summary>
         /// With Continus the request stays in force until the next call from the same thread, so
-        /// ResotreSleep must run before the machine can sleep again. Display also keeps the screen
+        /// RestoreSleep must run before the machine can sleep again. Display also keeps the screen
         /// on.
         /// </summary>
         public static void PreventSleep(bool includeDisplay = false)
@@ -42,7 +42,7 @@ namespace ScreenCast
             }
         }
 
-        public static void ResotreSleep()
+        public static void RestoreSleep()
         {
             // Continus alone clears the System and Display requests set earlier.
             SetThreadExecutionState(ExecutionFlag.Continus);
@@ -81,7 +81,7 @@ namespace ScreenCast
                 foreach (var addr in ip.AddressList)
                 {
                     // Keeps IPv4 addresses only. Lookup failures give an empty list.
-                    if (addr.AddressFamily.ToString().Equals("InterNetwork"))
+                    if (addr.AddressFamily == AddressFamily.InterNetwork)
                     {
                         ret.Add(addr.ToString());
                     }
@@ -97,22 +97,22 @@ namespace ScreenCast
         // 取得机器物理地址（多网关以速度优先）
         public static string GetMacAddress()
         {
-            string tmpMacAddress = string.Empty;
+            string macAddress = string.Empty;
             long maxSpeed = -1;
 
             foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
             {
-                string tempMacAddress = networkInterface.GetPhysicalAddress().ToString();
+                string address = networkInterface.GetPhysicalAddress().ToString();
                 // Picks the fastest interface with at least 12 hex digits, and on equal speed the
                 // first wins. The result is an empty string if none qualifies.
-                if (networkInterface.Speed > maxSpeed && !string.IsNullOrEmpty(tempMacAddress) && tempMacAddress.Length >= 12)
+                if (networkInterface.Speed > maxSpeed && !string.IsNullOrEmpty(address) && address.Length >= 12)
                 {
                     maxSpeed = networkInterface.Speed;
-                    tmpMacAddress = tempMacAddress;
+                    macAddress = address;
                 }
             }
 
-            return tmpMacAddress;
+            return macAddress;
         }
 
 

@@ -25,8 +25,8 @@ namespace ScreenCast
             // The random query makes each request URL differ, so caches along the way do not
             // return an earlier version.xml.
             string url = "https://oss1.castshare.example/web/update/castshare/version.xml?" + new Random().Next();
-            AutoUpdaterDotNET.AutoUpdater.ShowSkipButton = false;
-            AutoUpdaterDotNET.AutoUpdater.UpdateFormSize = new System.Drawing.Size(420, 360);
+            AutoUpdater.ShowSkipButton = false;
+            AutoUpdater.UpdateFormSize = new System.Drawing.Size(420, 360);
             AutoUpdater.Start(url);
             InitializeComponent();
             WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;                        
@@ -58,7 +58,7 @@ namespace ScreenCast
                 // Sleep is blocked only once an address was found.
                 DeviceUtil.PreventSleep(true);
 
-                QRCodeGenerator QG = new QRCodeGenerator();
+                QRCodeGenerator qrGenerator = new QRCodeGenerator();
 
                 string ipStr = "";
                 foreach (String ip in ips)
@@ -78,7 +78,7 @@ namespace ScreenCast
 
                 String url = "http://www.castshare.example/service/product/shareScanPage?ip=" + ipStr + param + "&version=" + 6;
                 // Level Q lets the code still be read with about a quarter of it damaged.
-                QRCode qrCode = new QRCode(QG.CreateQrCode(url, QRCodeGenerator.ECCLevel.Q));
+                QRCode qrCode = new QRCode(qrGenerator.CreateQrCode(url, QRCodeGenerator.ECCLevel.Q));
 
                 // 4 pixels per QR module.
                 Bitmap qrCodeAsBitmap = qrCode.GetGraphic(4);
@@ -134,7 +134,7 @@ namespace ScreenCast
             }
             this.Close();
 
-            DeviceUtil.ResotreSleep();
+            DeviceUtil.RestoreSleep();
 
             System.Environment.Exit(0);
         }

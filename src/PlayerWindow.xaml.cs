@@ -31,8 +31,7 @@ namespace ScreenCast
         {
             // The handle is only valid once the window is loaded, so it is read here rather than
             // in the constructor.
-            var windowHandle = new WindowInteropHelper(this);
-            this.WindowHandle = windowHandle.Handle;
+            this.WindowHandle = new WindowInteropHelper(this).Handle;
 
             WindowsFormsHost formHost = new WindowsFormsHost();
 
@@ -110,10 +109,9 @@ namespace ScreenCast
 
         private void Grid_MouseMove(object sender, MouseEventArgs e)
         {
-            // Uses the vertical pointer position.
-            double x = e.GetPosition(Grid).Y;
+            double y = e.GetPosition(Grid).Y;
             // 判断鼠标在上方
-            if (x < 45)
+            if (y < 45)
             {
                 this.Border.Visibility = Visibility.Visible;
             }

@@ -143,7 +143,7 @@ namespace ScreenCast
         /// Maps device name to native handle (a boxed Int32). Every wrapper looks names up here, so
         /// a reader must be opened through TPEDU_Open first.
         /// </summary>
-        private static Hashtable deviceTable = new System.Collections.Hashtable();
+        private static Hashtable deviceTable = new Hashtable();
 
         /// <summary>
         /// Holds the delegate passed to the native library. Without this static reference the
@@ -434,7 +434,7 @@ namespace ScreenCast
 
         public static TB_DeviceStatus TPEDU_GetDeviceStatus(string deviceName)
         {
-            TB_DeviceStatus ds = new TB_DeviceStatus(); ;
+            TB_DeviceStatus ds = new TB_DeviceStatus();
             ds.WhitelistStatus = false;
             ds.AttStatus = 0;
 

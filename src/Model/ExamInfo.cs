@@ -38,7 +38,7 @@ namespace ScreenCast.Model
 
                 // Mode goes above bit 6 and count into the low 6 bits, so count must stay below
                 // 64. Example: "02" with 5 and "04" with 10 give 69 and 138, making "2:69,138".
-                arr[i] = (mode << 6) + (int)count;
+                arr[i] = (mode << 6) + count;
             }
             this.ExamParam = num + ":" + String.Join(",", arr);
         }
